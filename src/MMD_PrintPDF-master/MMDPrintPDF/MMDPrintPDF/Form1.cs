@@ -49,7 +49,7 @@ namespace MMDPrintPDF
             try
             {
 
-                streamread = new StreamReader(folderpath + "\\MMDSettings.ini");
+                streamread = new StreamReader(Path.Combine(folderpath, "MMDSettings.ini"));
                 strserver = streamread.ReadLine().Trim();
                 strusername = streamread.ReadLine().Trim();
                 strpassword = streamread.ReadLine().Trim();

@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using MMDPrintPDF;
@@ -21,11 +20,9 @@ namespace MMDPrintPDF.Tests
         public void StartMarksRowWithMissingFileAsError()
         {
             Queue("START", "/nonexistent/start.pdf", "MMD_Test", 1);
-            var start = new ProcessStartInfo("mono", "MMDPrintPDF.exe") { WorkingDirectory = Bin, UseShellExecute = false };
-            using (var process = Process.Start(start))
-            {
-                Assert.True(process.WaitForExit(60000));
-            }
+
+            RunProgram();
+
             Assert.Equal(new object[] { "E", DBNull.Value, 1L }, Row("select autommd_flag, AUTOMMD_SUCCESS_CNT, AUTOMMD_FAIL_CNT from autommd_printpdf where autommd_docno = 'START'"));
             Assert.Equal(new object[] { "File not Exists" }, Row("select MMD_ERRLOG_DESC from AUTOPRINT_MMD_ERRLOG where MMD_ERRLOG_DOCNO = 'START'"));
         }
@@ -33,15 +30,16 @@ namespace MMDPrintPDF.Tests
         [Fact]
         public void PrintedDocumentCountsSuccess()
         {
-            // Mono runs an executable document itself; one still running after the 10-second wait is a success.
+            // Mono runs an executable document itself. Like a viewer, this one is still printing after the
+            // 10-second wait and closes, a moment later, when CloseMainWindow asks it to (SIGTERM on Mono).
             string document = Path.Combine(Path.GetTempPath(), "mmd-printed.sh");
-            File.WriteAllText(document, "#!/bin/sh\nexec sleep 30\n");
+            File.WriteAllText(document, "#!/bin/sh\ntrap 'sleep 2; exit 0' TERM\nsleep 30 &\nwait\n");
             Process.Start("chmod", "+x " + document).WaitForExit();
-            Queue("PRINTED", document, "MMD_Test", 1);
+            Queue("PRINTED", document, "MMD_Test", 2);
 
-            RunPrintPdf();
+            RunProgram();
 
-            Assert.Equal(new object[] { "P", 1L, DBNull.Value }, Row("select autommd_flag, AUTOMMD_SUCCESS_CNT, AUTOMMD_FAIL_CNT from autommd_printpdf where autommd_docno = 'PRINTED'"));
+            Assert.Equal(new object[] { "P", 2L, DBNull.Value }, Row("select autommd_flag, AUTOMMD_SUCCESS_CNT, AUTOMMD_FAIL_CNT from autommd_printpdf where autommd_docno = 'PRINTED'"));
             string log = File.ReadAllText(Bin + @"AppLog\" + DateTime.Now.ToString("MM-dd-yyyy") + ".txt");
             Assert.Contains("Successfully Printed" + Environment.NewLine + "Message : " + document, log);
         }
@@ -53,7 +51,7 @@ namespace MMDPrintPDF.Tests
             File.WriteAllText(document, "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 612 792]>>endobj\ntrailer<</Root 1 0 R>>\n%%EOF\n");
             Queue("PRINTERROR", document, "MMD_Test", 1);
 
-            RunPrintPdf();
+            RunProgram();
 
             Assert.Equal(new object[] { "E", DBNull.Value, 1L }, Row("select autommd_flag, AUTOMMD_SUCCESS_CNT, AUTOMMD_FAIL_CNT from autommd_printpdf where autommd_docno = 'PRINTERROR'"));
             // Mono's message when it refuses to shell-execute a file without the execute bit.
@@ -65,7 +63,7 @@ namespace MMDPrintPDF.Tests
         {
             Queue("NOPRINTER", "/nonexistent/noprinter.pdf", "", 1);
 
-            RunPrintPdf();
+            RunProgram();
 
             Assert.Equal(new object[] { "E", DBNull.Value, DBNull.Value }, Row("select autommd_flag, AUTOMMD_SUCCESS_CNT, AUTOMMD_FAIL_CNT from autommd_printpdf where autommd_docno = 'NOPRINTER'"));
             Assert.Equal(new object[] { "Invalid Printer Specified" }, Row("select MMD_ERRLOG_DESC from AUTOPRINT_MMD_ERRLOG where MMD_ERRLOG_DOCNO = 'NOPRINTER'"));
@@ -88,12 +86,13 @@ namespace MMDPrintPDF.Tests
             }
         }
 
-        // Form1_Load's settings, then its printpdf, as the program runs them.
-        static void RunPrintPdf()
+        // The built program with its shipped settings, as the task scheduler starts it; it must exit by itself.
+        static void RunProgram()
         {
-            using (var form = new Form1 { strserver = Settings[0], strusername = Settings[1], strpassword = Settings[2], strdatabase = Settings[3] })
+            var start = new ProcessStartInfo("mono", "MMDPrintPDF.exe") { WorkingDirectory = Bin, UseShellExecute = false };
+            using (var process = Process.Start(start))
             {
-                form.printpdf();
+                Assert.True(process.WaitForExit(60000));
             }
         }
 

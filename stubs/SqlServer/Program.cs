@@ -12,6 +12,7 @@ using System.Threading;
 using Microsoft.Data.Sqlite;
 
 string dbFile = args[0], user = args[1], password = args[2];
+byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // SQL_Latin1_General_CP1_CI_AS
 bool isNew = !File.Exists(dbFile);
 using (var db = new SqliteConnection("Data Source=" + dbFile))
 {
@@ -283,10 +284,4 @@ void BVarChar(BinaryWriter w, string text)
 {
     w.Write((byte)text.Length);
     w.Write(Encoding.Unicode.GetBytes(text));
-}
-
-partial class Program
-{
-    // SQL_Latin1_General_CP1_CI_AS
-    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 }

@@ -40,7 +40,7 @@ namespace MMDPrintPDF.Tests
             RunProgram();
 
             Assert.Equal(new object[] { "P", 2L, DBNull.Value }, Row("select autommd_flag, AUTOMMD_SUCCESS_CNT, AUTOMMD_FAIL_CNT from autommd_printpdf where autommd_docno = 'PRINTED'"));
-            string log = File.ReadAllText(Bin + @"AppLog\" + DateTime.Now.ToString("MM-dd-yyyy") + ".txt");
+            string log = File.ReadAllText(Path.Combine(Bin, @"AppLog\" + DateTime.Now.ToString("MM-dd-yyyy") + ".txt"));
             Assert.Contains("Successfully Printed" + Environment.NewLine + "Message : " + document, log);
         }
 

@@ -23,8 +23,8 @@ namespace MMDPrintPDF.Tests
 
             RunProgram();
 
-            Assert.Equal(new object[] { "E", DBNull.Value, 1L }, Row("select autommd_flag, AUTOMMD_SUCCESS_CNT, AUTOMMD_FAIL_CNT from autommd_printpdf where autommd_docno = 'START'"));
-            Assert.Equal(new object[] { "File not Exists" }, Row("select MMD_ERRLOG_DESC from AUTOPRINT_MMD_ERRLOG where MMD_ERRLOG_DOCNO = 'START'"));
+            Assert.Equal(new object[] { "E", DBNull.Value, 1L }, Counts("START"));
+            Assert.Equal(new object[] { "File not Exists" }, ErrorLog("START"));
         }
 
         [Fact]
@@ -39,7 +39,7 @@ namespace MMDPrintPDF.Tests
 
             RunProgram();
 
-            Assert.Equal(new object[] { "P", 2L, DBNull.Value }, Row("select autommd_flag, AUTOMMD_SUCCESS_CNT, AUTOMMD_FAIL_CNT from autommd_printpdf where autommd_docno = 'PRINTED'"));
+            Assert.Equal(new object[] { "P", 2L, DBNull.Value }, Counts("PRINTED"));
             string log = File.ReadAllText(Path.Combine(Bin, @"AppLog\" + DateTime.Now.ToString("MM-dd-yyyy") + ".txt"));
             Assert.Contains("Successfully Printed" + Environment.NewLine + "Message : " + document, log);
         }
@@ -53,9 +53,9 @@ namespace MMDPrintPDF.Tests
 
             RunProgram();
 
-            Assert.Equal(new object[] { "E", DBNull.Value, 1L }, Row("select autommd_flag, AUTOMMD_SUCCESS_CNT, AUTOMMD_FAIL_CNT from autommd_printpdf where autommd_docno = 'PRINTERROR'"));
+            Assert.Equal(new object[] { "E", DBNull.Value, 1L }, Counts("PRINTERROR"));
             // Mono's message when it refuses to shell-execute a file without the execute bit.
-            Assert.Equal(new object[] { "Access denied" }, Row("select MMD_ERRLOG_DESC from AUTOPRINT_MMD_ERRLOG where MMD_ERRLOG_DOCNO = 'PRINTERROR'"));
+            Assert.Equal(new object[] { "Access denied" }, ErrorLog("PRINTERROR"));
         }
 
         [Fact]
@@ -65,8 +65,8 @@ namespace MMDPrintPDF.Tests
 
             RunProgram();
 
-            Assert.Equal(new object[] { "E", DBNull.Value, DBNull.Value }, Row("select autommd_flag, AUTOMMD_SUCCESS_CNT, AUTOMMD_FAIL_CNT from autommd_printpdf where autommd_docno = 'NOPRINTER'"));
-            Assert.Equal(new object[] { "Invalid Printer Specified" }, Row("select MMD_ERRLOG_DESC from AUTOPRINT_MMD_ERRLOG where MMD_ERRLOG_DOCNO = 'NOPRINTER'"));
+            Assert.Equal(new object[] { "E", DBNull.Value, DBNull.Value }, Counts("NOPRINTER"));
+            Assert.Equal(new object[] { "Invalid Printer Specified" }, ErrorLog("NOPRINTER"));
         }
 
         [Fact]
@@ -74,7 +74,7 @@ namespace MMDPrintPDF.Tests
         {
             using (var form = new Form1())
             {
-                Assert.False(form.CheckConnection("Data Source=" + Settings[0] + ";Initial Catalog=" + Settings[3] + "; User ID=" + Settings[1] + ";Password=wrong" + Settings[2]));
+                Assert.False(form.CheckConnection(ConnectionString(Settings[0], "wrong" + Settings[2])));
                 string eventLog = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length);
                 Assert.Contains(Directory.GetFiles(eventLog, "*.log", SearchOption.AllDirectories), entry => File.ReadAllText(entry).TrimEnd().EndsWith(":BE LOGIN INFO IS INCORRECT"));
 
@@ -82,7 +82,7 @@ namespace MMDPrintPDF.Tests
                 unused.Start();
                 int port = ((IPEndPoint)unused.LocalEndpoint).Port;
                 unused.Stop();
-                Assert.False(form.CheckConnection("Data Source=localhost," + port + ";Initial Catalog=" + Settings[3] + "; User ID=" + Settings[1] + ";Password=" + Settings[2]));
+                Assert.False(form.CheckConnection(ConnectionString("localhost," + port, Settings[2])));
             }
         }
 
@@ -96,15 +96,32 @@ namespace MMDPrintPDF.Tests
             }
         }
 
+        // Form1's connection string, with the settings' database and user.
+        static string ConnectionString(string server, string password)
+        {
+            return "Data Source=" + server + ";Initial Catalog=" + Settings[3] + "; User ID=" + Settings[1] + ";Password=" + password;
+        }
+
         static void Queue(string docno, string filename, string printer, int copies)
         {
             Row("insert into autommd_printpdf (autommd_docno, autommd_doc_ou, autommd_doc_type, autommd_date, autommd_filename, autommd_Printer, AUTOMMD_NOOFCOPIES, autommd_flag)"
                 + " values ('" + docno + "', 1, 'INV', getdate(), '" + filename + "', '" + printer + "', " + copies + ", 'w')");
         }
 
+        // The row's flag, AUTOMMD_SUCCESS_CNT and AUTOMMD_FAIL_CNT.
+        static object[] Counts(string docno)
+        {
+            return Row("select autommd_flag, AUTOMMD_SUCCESS_CNT, AUTOMMD_FAIL_CNT from autommd_printpdf where autommd_docno = '" + docno + "'");
+        }
+
+        static object[] ErrorLog(string docno)
+        {
+            return Row("select MMD_ERRLOG_DESC from AUTOPRINT_MMD_ERRLOG where MMD_ERRLOG_DOCNO = '" + docno + "'");
+        }
+
         static object[] Row(string sql)
         {
-            using (var connection = new SqlConnection("Data Source=" + Settings[0] + ";Initial Catalog=" + Settings[3] + "; User ID=" + Settings[1] + ";Password=" + Settings[2]))
+            using (var connection = new SqlConnection(ConnectionString(Settings[0], Settings[2])))
             {
                 connection.Open();
                 using (var reader = new SqlCommand(sql, connection).ExecuteReader())

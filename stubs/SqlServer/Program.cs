@@ -45,7 +45,7 @@ void Serve(TcpClient client)
             else if (type == 0x10)
                 Login(reply, message);
             else if (type == 0x01)
-                Execute(reply, db, Encoding.Unicode.GetString(message, BitConverter.ToInt32(message, 0), message.Length - BitConverter.ToInt32(message, 0)), null, false);
+                Execute(reply, db, Encoding.Unicode.GetString(message[BitConverter.ToInt32(message, 0)..]), null, false);
             else if (type == 0x03)
                 Rpc(reply, db, message);
             else

@@ -11,8 +11,12 @@ if [ -n "$missing" ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing
 fi
-pgrep -x cupsd >/dev/null || cupsd
-for _ in $(seq 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
+# lpstat -r exits 0 either way; a cupsd still ending from an earlier run (or left a zombie) is replaced.
+for _ in $(seq 50); do
+  [ "$(LC_ALL=C lpstat -r 2>/dev/null)" = "scheduler is running" ] && break
+  pgrep -x -r R,S,D cupsd >/dev/null || cupsd
+  sleep 0.2
+done
 lpstat -p MMD_Test >/dev/null 2>&1 || lpadmin -p MMD_Test -E -v file:///dev/null
 
 dotnet build stubs/SqlServer -v q -nologo

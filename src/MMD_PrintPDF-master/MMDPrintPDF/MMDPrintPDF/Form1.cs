@@ -258,11 +258,11 @@ namespace MMDPrintPDF
                 {
                     string strSrc;
                     string strError = ex.Message;
-                    if ((strError.IndexOf("Login failed") != -1))
+                    if (strError.IndexOf("Login failed") != -1)
                     {
                         strSrc = ":BE LOGIN INFO IS INCORRECT";
                     }
-                    else if ((strError.IndexOf("The server was not found") != -1))
+                    else if (strError.IndexOf("The server was not found") != -1)
                     {
                         strSrc = ":NETWORK/SQL CONNECTION NOT AVAILABLE";
                     }

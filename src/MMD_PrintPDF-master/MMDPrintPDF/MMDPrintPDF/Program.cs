@@ -29,11 +29,11 @@ namespace MMDPrintPDF
                     myLog.WriteEntry("An instance of the application is already running.:static main", EventLogEntryType.Error);
                     myLog.Close();
                     myLog.Dispose();
-                    Process c = Process.GetCurrentProcess();
+                    Process current = Process.GetCurrentProcess();
 
-                    foreach (Process process in Process.GetProcessesByName(c.ProcessName))
+                    foreach (Process process in Process.GetProcessesByName(current.ProcessName))
                     {
-                        if (process.Id != c.Id)
+                        if (process.Id != current.Id)
                         {
 
                             Process.GetCurrentProcess().Kill();
